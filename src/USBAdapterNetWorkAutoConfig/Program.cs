@@ -61,7 +61,7 @@ namespace USBAdapterNetWorkAutoConfig
                                 Console.WriteLine("Enable DHCP and remove IP and SubNet Setting");
                                 tcipKey.SetValue("EnableDHCP", 1);
                                 if (tcipKey.GetValue("IPAddress") != null) tcipKey.DeleteValue("IPAddress");
-                                if (tcipKey.GetValue("SubNetMask") != null) tcipKey.DeleteValue("SubNetMask");
+                                if (tcipKey.GetValue("SubnetMask") != null) tcipKey.DeleteValue("SubnetMask");
                                 Console.WriteLine("..............");
                             }
 
