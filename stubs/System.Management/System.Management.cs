@@ -87,17 +87,19 @@ namespace System.Management
             {
                 foreach (string subKeyName in networkCardsKey == null ? new string[0] : networkCardsKey.GetSubKeyNames())
                 {
+                    var adapter = new ManagementObject();
                     using (RegistryKey cardKey = networkCardsKey.OpenSubKey(subKeyName))
-                    using (RegistryKey tcpipKey = Registry.LocalMachine.OpenSubKey(TcpipKeyName(cardKey.GetValue("ServiceName"))))
                     {
-                        var adapter = new ManagementObject();
                         adapter["Description"] = cardKey.GetValue("Description");
-                        adapter["Caption"] = "[" + subKeyName.PadLeft(8, '0') + "] " + adapter["Description"];
                         adapter["SettingID"] = cardKey.GetValue("ServiceName");
+                    }
+                    adapter["Caption"] = "[" + subKeyName.PadLeft(8, '0') + "] " + adapter["Description"];
+                    using (RegistryKey tcpipKey = Registry.LocalMachine.OpenSubKey(TcpipKeyName(adapter["SettingID"])))
+                    {
                         adapter["DHCPEnabled"] = tcpipKey != null && Equals(tcpipKey.GetValue("EnableDHCP"), 1);
                         adapter["IPEnabled"] = tcpipKey != null;
-                        instances.Add(adapter);
                     }
+                    instances.Add(adapter);
                 }
             }
             return instances;
