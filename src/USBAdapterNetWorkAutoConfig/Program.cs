@@ -122,8 +122,9 @@ namespace USBAdapterNetWorkAutoConfig
                                 Console.WriteLine("IP Setting succeded");
                             }
                     }
-                    catch
+                    catch (Exception exception)
                     {
+                        Console.WriteLine("IP Setting Failed: " + exception.Message);
                     }
                 }
             }
