@@ -44,7 +44,7 @@ namespace USBAdapterNetWorkAutoConfig
                 {
                     string[] ipValues = (string[])tcipKey.GetValue("IPAddress");
                     string[] sbnMaskValues = (string[])tcipKey.GetValue("SubnetMask");
-                    int IsbnMaskValue = 0;
+                    int subnetMaskIndex = 0;
                     if (ipValues != null)
                     {
                         foreach (string ipValue in ipValues)
@@ -53,9 +53,9 @@ namespace USBAdapterNetWorkAutoConfig
                             {
                                 Console.Write("Found Device " + Description + " with IpAdress: " + ipValue);
                                 Console.WriteLine("IPAddress = " + ipValue);
-                                if (sbnMaskValues != null && sbnMaskValues[IsbnMaskValue] != null)
+                                if (sbnMaskValues != null && sbnMaskValues[subnetMaskIndex] != null)
                                 {
-                                    Console.Write(" SubnetMask: " + sbnMaskValues[IsbnMaskValue]);
+                                    Console.Write(" SubnetMask: " + sbnMaskValues[subnetMaskIndex]);
                                 }
                                 Console.WriteLine();
                                 Console.WriteLine("Enable DHCP and remove IP and SubNet Setting");
@@ -65,7 +65,7 @@ namespace USBAdapterNetWorkAutoConfig
                                 Console.WriteLine("..............");
                             }
 
-                            IsbnMaskValue += 1;
+                            subnetMaskIndex += 1;
                         }
                     }
 
